@@ -127,7 +127,7 @@ namespace GameLauncher.Core
             return true;
         }
 
-        private static bool TryNormalizeDirectory(string path, out string normalized, out string error)
+        internal static bool TryNormalizeDirectory(string path, out string normalized, out string error)
         {
             normalized = string.Empty;
             error = string.Empty;

@@ -86,6 +86,11 @@ namespace GameLauncher
                 }
             }
 
+            if (!EnsureQqHallInstallLayoutIfNeeded())
+            {
+                return;
+            }
+
             try
             {
                 Logger.Info("正在加载服务器配置...");
@@ -897,9 +902,9 @@ namespace GameLauncher
 
         private static string NormalizeDirectory(string path)
         {
-            // Adds exactly one trailing backslash so that equality and prefix comparisons line up.
-            // For example, "C:\a/" becomes "C:\a\".
-            return Path.GetFullPath(path).TrimEnd('\\', '/') + "\\";
+            // Adds exactly one trailing platform separator so that equality and prefix comparisons
+            // line up. For example, "C:\a/" becomes "C:\a\".
+            return Path.GetFullPath(path).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
         }
 
         /// <summary>

@@ -128,6 +128,7 @@ namespace GameLauncher.Forms
 
             // 窗体事件
             Load += OnFormLoad;
+            FormClosing += OnFormClosing;
             FormClosed += OnFormClosed;
 
             // 预先创建运行时控件，再调用 InitializeComponent。

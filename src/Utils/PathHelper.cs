@@ -49,7 +49,7 @@ namespace GameLauncher.Utils
             string candidate = Path.GetFullPath(Path.Combine(r, rel));
             // The trailing separator stops a sibling such as "C:\game2" from passing as inside
             // "C:\game".
-            string root = r.TrimEnd('\\') + "\\";
+            string root = r.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!candidate.StartsWith(root, StringComparison.OrdinalIgnoreCase)
                 && !string.Equals(candidate, r, StringComparison.OrdinalIgnoreCase))
             {

@@ -22,6 +22,7 @@ namespace StubServer
         public NameValueCollection Query;
         public NameValueCollection Form;
         public NameValueCollection Args;
+        public string Body;
         public HttpListenerContext Context;
 
         public string Arg(string name)
@@ -97,6 +98,7 @@ namespace StubServer
                 {
                     body = reader.ReadToEnd();
                 }
+                request.Body = body;
                 request.Form = HttpUtility.ParseQueryString(body);
                 request.Args = new NameValueCollection(request.Query);
                 request.Args.Add(request.Form);

@@ -7,10 +7,17 @@ namespace StubServer
     {
         public static void Start()
         {
+            WebPages.Register();
+            AuthService.Register();
+            AccountService.Register();
+            GameServerService.Register();
+            BillingService.Start();
+            ResourceHost.Start();
         }
 
         public static void Stop()
         {
+            BillingService.Stop();
         }
     }
 }

@@ -3786,6 +3786,7 @@ namespace GameLauncher.Forms
                 }
 
                 // 生成双击可导入的注册表文件（需要管理员权限才能写入 HKLM）
+                Directory.CreateDirectory(AppPaths.ConfigDirectory);
                 string regPath = Path.Combine(AppPaths.ConfigDirectory, "双击导入排除目录.reg");
                 string escaped = targetPath.Replace("\\", "\\\\");
                 string regContent = "Windows Registry Editor Version 5.00\r\n\r\n"

@@ -11,18 +11,21 @@ using GameLauncher.Forms;
 using GameLauncher.Utils;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
+using D = System.Collections.Generic.Dictionary<string, object>;
 
 namespace GameLauncher.Tests
 {
     /// <summary>
-    /// The web form's jobs (W1-W23): the real WebLauncherForm runs on its own STA thread and
-    /// message loop; each test plays the page through the WebView2 stand-in (Navigate, Post) and
-    /// reads the scripts the form sends back, against the running stand-in server.
+    /// The web form's jobs (W1-W23): the real WebLauncherForm runs on an STA thread with its message
+    /// loop; each test plays the page through the WebView2 stand-in (Navigate, Post) and reads the
+    /// scripts the form sends back, against the stand-in server.
     /// </summary>
     [Collection("StubServer")]
     public sealed class WebFormJobsTests : IDisposable
     {
         private const string Home = StubServerFixture.BaseUrl + "/web/index.html";
+        private const string QqOpenId = "QQ0000000000000000000000000A001";
+        private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         private readonly string _settingsFile = Path.Combine(AppPaths.DataDirectory, "user_settings.bin");
         private readonly string _profilesFile = Path.Combine(AppPaths.ConfigDirectory, "servers.user.json");
@@ -30,6 +33,8 @@ namespace GameLauncher.Tests
         private readonly byte[] _profiles;
         private readonly string _temp = Path.Combine(Path.GetTempPath(), "gl-web-" + Guid.NewGuid().ToString("N"));
         private readonly List<string> _log = new List<string>();
+        private readonly List<string> _asked = new List<string>();
+        private DialogResult _answer = DialogResult.Yes;
         private WebLauncherForm _form;
         private WebView2 _view;
         private int _mark;
@@ -54,23 +59,10 @@ namespace GameLauncher.Tests
             Directory.Delete(_temp, true);
         }
 
-        /// <summary>With the exit flag set the form closes without ending the other forms.</summary>
-        private void CloseForm()
-        {
-            if (_form != null && !_form.IsDisposed)
-            {
-                SetExitRequested(true);
-                OnUi(() => { _form.Close(); return 0; });
-                Until(() => _form.IsDisposed, "form closed");
-                SetExitRequested(false);
-            }
-            _mark = 0;
-        }
-
         // ---- the page side ----
 
         /// <summary>Opens the form as Program does and plays the page up to the first config.</summary>
-        private Dictionary<string, object> Open()
+        private D Open()
         {
             ServerProfileManager.Instance.Initialize();
             var shown = new ManualResetEventSlim();
@@ -93,21 +85,39 @@ namespace GameLauncher.Tests
             return Obj(Done("config"));
         }
 
-        /// <summary>Answers the launcher's own dialogs (MessageBox, folder picker) with Yes/OK.</summary>
+        /// <summary>With the exit flag set the form closes without ending the other forms.</summary>
+        private void CloseForm()
+        {
+            if (_form != null && !_form.IsDisposed)
+            {
+                SetExitRequested(true);
+                OnUi(() => { _form.Close(); return 0; });
+                Until(() => _form.IsDisposed, "form closed");
+                SetExitRequested(false);
+            }
+            _mark = 0;
+        }
+
+        /// <summary>Answers the form's dialogs: a MessageBox with _answer, the folder picker with OK.</summary>
         private void AnswerDialogs()
         {
             foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !f.InvokeRequired).ToList())
             {
-                dialog.DialogResult = dialog.GetType().Name.Contains("MessageBox") ? DialogResult.Yes : DialogResult.OK;
+                _asked.Add(dialog.Text);
+                dialog.DialogResult = dialog.GetType().Name.Contains("MessageBox") ? _answer : DialogResult.OK;
             }
         }
 
         private T OnUi<T>(Func<T> func)
         {
-            return (T)_form.Invoke(func);
+            IAsyncResult call = _form.BeginInvoke(func);
+            Assert.True(call.AsyncWaitHandle.WaitOne(30000), "the form's thread does not answer");
+            return (T)_form.EndInvoke(call);
         }
 
-        /// <summary>The message of the next script <c>window.handleMessage('type', message)</c> after the last one read.</summary>
+        private string Source() => OnUi(() => _view.Source == null ? null : _view.Source.AbsoluteUri);
+
+        /// <summary>The message of the next script window.handleMessage('type', message) not yet read.</summary>
         private string Reply(string type, Func<string, bool> match = null, int timeoutMs = 30000)
         {
             string prefix = "window.handleMessage('" + type + "', ";
@@ -115,46 +125,51 @@ namespace GameLauncher.Tests
             Until(() =>
             {
                 string[] sent = OnUi(() => _view.Controls.OfType<ListBox>().Single().Items.Cast<string>().ToArray());
-                for (int i = _mark; i < sent.Length; i++)
+                for (int i = _mark; i < sent.Length && found == null; i++)
                 {
-                    if (!sent[i].StartsWith(prefix, StringComparison.Ordinal))
-                    {
-                        continue;
-                    }
-                    string message = Json.Deserialize<string>(sent[i].Substring(prefix.Length, sent[i].Length - prefix.Length - 2));
-                    if (match == null || match(message))
+                    string message = sent[i].StartsWith(prefix, StringComparison.Ordinal)
+                        ? Json.Deserialize<string>(sent[i].Substring(prefix.Length, sent[i].Length - prefix.Length - 2)) : null;
+                    if (message != null && (match == null || match(message)))
                     {
                         found = message;
                         _mark = i + 1;
-                        return true;
                     }
                 }
-                return false;
+                return found != null;
             }, type, timeoutMs);
             return found;
         }
 
+        /// <summary>The reply of a command run as the form's busy task, once the task has ended.</summary>
+        private string Done(string type, Func<string, bool> match = null)
+        {
+            string reply = Reply(type, match);
+            Reply("busy", m => m == "false", 120000);
+            return reply;
+        }
+
+        private void Busy(string message)
+        {
+            _view.Post(message);
+            Done("busy", m => m == "true");
+        }
+
+        /// <summary>The rest of the last log line holding the text, once there is one.</summary>
         private string Logged(string text)
         {
             string line = null;
             Until(() => (line = Lines().LastOrDefault(l => l.Contains(text))) != null, text);
-            return line;
+            return line.Substring(line.IndexOf(text) + text.Length);
         }
 
         private string[] Lines()
         {
-            lock (_log)
-            {
-                return _log.ToArray();
-            }
+            lock (_log) return _log.ToArray();
         }
 
         private void OnLog(string line)
         {
-            lock (_log)
-            {
-                _log.Add(line);
-            }
+            lock (_log) _log.Add(line);
         }
 
         private static void Until(Func<bool> condition, string what, int timeoutMs = 30000)
@@ -167,66 +182,36 @@ namespace GameLauncher.Tests
             }
         }
 
-        private static Dictionary<string, object> Obj(string json)
-        {
-            return (Dictionary<string, object>)Json.DeserializeObject(json);
-        }
+        private static D Obj(string json) => (D)Json.DeserializeObject(json);
 
-        private static string Payload(object value)
-        {
-            return Uri.EscapeDataString(Json.Serialize(value));
-        }
+        private static string Payload(object value) => Uri.EscapeDataString(Json.Serialize(value));
 
         private static void Restore(string path, byte[] saved)
         {
-            if (saved != null)
-            {
-                File.WriteAllBytes(path, saved);
-            }
-            else if (File.Exists(path))
-            {
-                File.Delete(path);
-            }
-        }
-
-        /// <summary>Posts a command that runs as the form's busy task and waits until it ends.</summary>
-        private void Busy(string message)
-        {
-            _view.Post(message);
-            Reply("busy", m => m == "true");
-            Reply("busy", m => m == "false", 120000);
+            if (saved != null) File.WriteAllBytes(path, saved);
+            else if (File.Exists(path)) File.Delete(path);
         }
 
         /// <summary>W2's apply: the game folder moves under this test's temporary folder.</summary>
         private string UseTempRoot()
         {
             _view.Post("settingsApply:" + Payload(new { gameRoot = _temp, moveCurrentFiles = false, webViewZoomPercent = 100, nextLaunchMiniLauncher = true }));
-            string root = Reply("status", m => m.StartsWith("游戏目录已更新: " + _temp)).Substring(9);
-            Reply("busy", m => m == "false");
-            return root;
+            return Done("status", m => m.StartsWith("游戏目录已更新: " + _temp)).Substring(9);
         }
 
-        /// <summary>The reply of a command that runs as the form's busy task, once the task ended.</summary>
-        private string Done(string type, Func<string, bool> match = null)
-        {
-            string reply = Reply(type, match);
-            Reply("busy", m => m == "false");
-            return reply;
-        }
-
-        /// <summary>W7: the code the stand-in sent (from its log), then the login.</summary>
-        private Dictionary<string, object> PhoneLogin(string phone)
+        /// <summary>W7: the code the stand-in sent (read from its log), then the login.</summary>
+        private D PhoneLogin(string phone)
         {
             _view.Post("phoneSendCode:" + phone);
             Assert.Equal(0, Obj(Done("phoneSendCodeResult"))["code"]);
-            string log = Path.Combine(StubServerFixture.FindRepoRoot(), "stubs", "data", "stubserver.log");
-            string line = File.ReadAllLines(log).Last(l => l.Contains("SMS code phone=" + phone + " "));
+            string line = File.ReadAllLines(Path.Combine(StubServerFixture.FindRepoRoot(), "stubs", "data", "stubserver.log"))
+                .Last(l => l.Contains("SMS code phone=" + phone + " "));
             _view.Post("phoneLogin:" + Payload(new { phone, code = line.Substring(line.Length - 6) }));
             return Obj(Done("phoneLoginResult"));
         }
 
         /// <summary>W10: the QQ login page, then a navigation carrying the ticket, back home.</summary>
-        private Dictionary<string, object> QqLogin(string command)
+        private D QqLogin(string command)
         {
             string page = StubServerFixture.BaseUrl + "/web/qqlogin.html";
             _view.Post(command);
@@ -237,31 +222,19 @@ namespace GameLauncher.Tests
             return Obj(Reply("qqWebLoginResult"));
         }
 
-        private const string QqOpenId = "QQ0000000000000000000000000A001";
-
-        private string Source()
-        {
-            return OnUi(() => _view.Source == null ? null : _view.Source.AbsoluteUri);
-        }
-
         /// <summary>Mono builds AppSettings afresh from the loaded configuration at every read: change that.</summary>
         private static void SetAppSetting(string key, string value)
         {
-            var manager = typeof(System.Configuration.ConfigurationManager);
             Assert.NotNull(System.Configuration.ConfigurationManager.AppSettings);
-            object system = manager.GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var config = (System.Configuration.Configuration)system.GetType()
-                .GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+            object system = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", Hidden).GetValue(null);
+            var config = (System.Configuration.Configuration)system.GetType().GetProperty("Configuration", Hidden).GetValue(system);
             config.AppSettings.Settings.Remove(key);
-            if (value != null)
-            {
-                config.AppSettings.Settings.Add(key, value);
-            }
+            if (value != null) config.AppSettings.Settings.Add(key, value);
         }
 
         private static void SetExitRequested(bool value)
         {
-            typeof(Program).GetField("_launcherExitRequested", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+            typeof(Program).GetField("_launcherExitRequested", Hidden).SetValue(null, value);
         }
 
         // ---- the jobs ----
@@ -269,9 +242,9 @@ namespace GameLauncher.Tests
         [Fact]
         public void W1_PageFallsBackAndWebReadyGetsConfig()
         {
-            Dictionary<string, object> config = Open();
+            D config = Open();
 
-            Assert.Contains(Lines(), l => l.Contains("版本化 Web 目录首页不可用，回退根页面") && l.Contains("status=404"));
+            Assert.Contains("status=404", Logged("版本化 Web 目录首页不可用"));
             Assert.Equal(2, ((object[])config["servers"]).Length);
             Assert.False(string.IsNullOrEmpty((string)config["remoteVersion"]));
         }
@@ -288,7 +261,7 @@ namespace GameLauncher.Tests
             string moved = Path.Combine(_temp, "b");
             _view.Post("settingsApply:" + Payload(new { gameRoot = moved, moveCurrentFiles = true, webViewZoomPercent = 110, nextLaunchMiniLauncher = false }));
 
-            Dictionary<string, object> config = Obj(Reply("config", c => (int)Obj(c)["webViewZoomPercent"] == 110));
+            D config = Obj(Reply("config", c => (int)Obj(c)["webViewZoomPercent"] == 110));
             Assert.True(File.Exists(Path.Combine((string)config["gameRoot"], "save.dat")));
             Assert.Equal("WebView", config["launchUiMode"]);
             Assert.Equal("游戏目录已更新: " + config["gameRoot"], Reply("status", m => m.StartsWith("游戏目录已更新: " + moved)));
@@ -320,8 +293,8 @@ namespace GameLauncher.Tests
             Reply("status", m => m == "区域配置已保存");
 
             _view.Post("switchProfile:json");
-            Dictionary<string, object> config = Obj(Reply("config", c => (string)Obj(c)["activeProfileKey"] == "json"));
-            Assert.Contains((object[])config["profiles"], p => (string)((Dictionary<string, object>)p)["name"] == "改名的 JSON 配置");
+            D config = Obj(Reply("config", c => (string)Obj(c)["activeProfileKey"] == "json"));
+            Assert.Contains((object[])config["profiles"], p => (string)((D)p)["name"] == "改名的 JSON 配置");
             Assert.Equal("已切换区域: json", Reply("status", m => m.StartsWith("已切换区域")));
         }
 
@@ -336,7 +309,7 @@ namespace GameLauncher.Tests
             Assert.True((bool)Obj(Done("version"))["needUpdate"]);
             _view.Post("update");
 
-            Dictionary<string, object> version = Obj(Done("version"));
+            D version = Obj(Done("version"));
             Assert.False((bool)version["needUpdate"]);
             Assert.Equal(version["remote"], File.ReadAllText(Path.Combine(root, "version.txt")));
         }
@@ -348,14 +321,14 @@ namespace GameLauncher.Tests
             _view.Post("selectServer:2");
 
             Reply("version");
-            Assert.Equal(2, Obj(Reply("config"))["selectedServerId"]);
+            Assert.Equal(2, Obj(Done("config"))["selectedServerId"]);
         }
 
         [Fact]
         public void W7_PhoneCodeAndLogin()
         {
             Open();
-            Dictionary<string, object> result = PhoneLogin("13900139000");
+            D result = PhoneLogin("13900139000");
 
             Assert.Equal(0, result["code"]);
             Assert.Equal("xh20001", result["openId"]);
@@ -372,7 +345,7 @@ namespace GameLauncher.Tests
             try
             {
                 _view.Post("mellevexSwitchOpenId:" + target);
-                Dictionary<string, object> result = Obj(Done("mellevexSwitchResult"));
+                D result = Obj(Done("mellevexSwitchResult"));
                 Assert.Equal(0, result["code"]);
                 Assert.Equal(target, result["openId"]);
 
@@ -398,7 +371,7 @@ namespace GameLauncher.Tests
             _view.Post("switchAuthCard:qq");
 
             Assert.True((bool)Obj(Reply("config", c => (string)Obj(c)["authPlatform"] == "3"))["authValid"]);
-            Dictionary<string, object> result = Obj(Reply("authCardSwitchResult"));
+            D result = Obj(Reply("authCardSwitchResult"));
             Assert.Equal(0, result["code"]);
             Assert.Equal("3", result["platform"]);
         }
@@ -407,7 +380,7 @@ namespace GameLauncher.Tests
         public void W10_QqWebLoginByNavigation()
         {
             Open();
-            Dictionary<string, object> result = QqLogin("openQqWebLoginFresh");
+            D result = QqLogin("openQqWebLoginFresh");
 
             Assert.Equal(0, result["code"]);
             Assert.Equal(QqOpenId, result["openId"]);
@@ -429,12 +402,12 @@ namespace GameLauncher.Tests
                     Busy("selectServer:2");
                     _view.Post("chargeCreateOrder:" + Payload(new { roleId = "200201", productId = "402", quantity = 2, payment = "alipay-alipay" }));
 
-                    Dictionary<string, object> order = Obj(Reply("chargeOrderResult"));
+                    D order = Obj(Reply("chargeOrderResult"));
                     Assert.Equal(0, order["code"]);
                     Assert.Equal(6000, order["payAmt"]);
                     Assert.False(string.IsNullOrEmpty((string)order["content"]));
-                    Dictionary<string, object> query = Obj(HttpHelper.DownloadString((string)order["queryUrl"]));
-                    Assert.Equal("unpaid", ((Dictionary<string, object>)query["data"])["status"]);
+                    D query = Obj(HttpHelper.DownloadString((string)order["queryUrl"]));
+                    Assert.Equal("unpaid", ((D)query["data"])["status"]);
                     CloseForm();
                 }
             }
@@ -452,8 +425,8 @@ namespace GameLauncher.Tests
             PhoneLogin("13900139000");
             Busy("selectServer:2");
             _view.Post("openMelleVexShop");
-            string line = Logged("星辉网页商城");
-            Assert.Contains("openid=xh20001&token=***&access_token=***&server_id=2&", line);
+            Assert.StartsWith("https://", Logged("星辉网页商城失败: "));
+            Assert.Contains("openid=xh20001&token=***&access_token=***&server_id=2&", Logged("星辉网页商城失败: "));
 
             QqLogin("openQqWebLogin");
             _view.Post("openQqGamePurchase:10");
@@ -496,12 +469,12 @@ namespace GameLauncher.Tests
         [Fact]
         public void W15_ExternalUrlAndNews()
         {
-            Dictionary<string, object> config = Open();
+            D config = Open();
             string url = StubServerFixture.BaseUrl + "/web/index.html?from=page";
             _view.Post("openExternalUrl:" + Uri.EscapeDataString(url));
             Logged("[ExternalUrl] 打开外链: " + url);
 
-            string news = (string)((Dictionary<string, object>)((object[])config["news"])[0])["url"];
+            string news = (string)((D)((object[])config["news"])[0])["url"];
             _view.Post("openNews:" + news);
             Logged("打开链接失败: " + news);
         }
@@ -522,7 +495,7 @@ namespace GameLauncher.Tests
 
                 _view.Post("createDesktopShortcut");
                 Reply("status", m => m == "桌面快捷方式已创建");
-                string shortcut = Logged("已创建桌面快捷方式: ").Split(new[] { "已创建桌面快捷方式: " }, StringSplitOptions.None)[1];
+                string shortcut = Logged("已创建桌面快捷方式: ");
                 Assert.Contains("URL=file:///", File.ReadAllText(shortcut));
                 File.Delete(shortcut);
             }
@@ -549,9 +522,7 @@ namespace GameLauncher.Tests
         {
             Open();
             _view.Post("deleteHallVersion");
-            string marker = "大厅版目录不存在，无需删除: ";
-            string line = Logged(marker);
-            string hall = line.Substring(line.IndexOf(marker) + marker.Length);
+            string hall = Logged("大厅版目录不存在，无需删除: ");
             Directory.CreateDirectory(hall);
             File.WriteAllText(Path.Combine(hall, "a.txt"), "x");
             _view.Post("deleteHallVersion");
@@ -573,11 +544,13 @@ namespace GameLauncher.Tests
                     Open();
                     _view.Post("installToQqHall");
                     Assert.StartsWith("文件已复制到 QQ 大厅目录", Reply("status", m => m.Contains("QQ 大厅"), 120000));
+                    Assert.Contains("安装到QQ大厅", _asked);
                     Assert.True(File.Exists(Path.Combine(hall, "qldy", "GameLauncher.exe")));
                 }
                 finally
                 {
-                    if (saved != null) key.SetValue("MiniGamesDirectory", saved); else key.DeleteValue("MiniGamesDirectory");
+                    if (saved != null) key.SetValue("MiniGamesDirectory", saved);
+                    else key.DeleteValue("MiniGamesDirectory");
                 }
             }
         }
@@ -590,7 +563,7 @@ namespace GameLauncher.Tests
             {
                 Open();
                 _mark = 0;
-                Dictionary<string, object> check = Obj(Reply("launcherUpdateCheck"));
+                D check = Obj(Reply("launcherUpdateCheck"));
                 Assert.True((bool)check["hasUpdate"]);
                 Assert.Equal(LauncherVersion.GetCurrent(), check["current"]);
                 Assert.Equal("1.0.1.0", check["remote"]);
@@ -602,9 +575,15 @@ namespace GameLauncher.Tests
         }
 
         [Fact]
-        public void W21_CloseEndsTheLauncher()
+        public void W21_CloseAsksWhileBusyThenEndsTheLauncher()
         {
             Open();
+            _answer = DialogResult.No;
+            _view.Post("checkVersion");
+            _view.Post("windowClose");
+            Until(() => _asked.Contains("确认"), "close question");
+            Reply("busy", m => m == "false");
+            Assert.False(_form.IsDisposed);
             try
             {
                 _view.Post("windowClose");
@@ -658,7 +637,7 @@ namespace GameLauncher.Tests
             Open();
             _view.Post("phoneLogin:%7Bnot-json");
 
-            Dictionary<string, object> result = Obj(Reply("phoneLoginResult"));
+            D result = Obj(Reply("phoneLoginResult"));
             Assert.Equal(-1, result["code"]);
             Assert.Equal("参数解析失败", result["msg"]);
         }

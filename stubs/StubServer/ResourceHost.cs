@@ -130,13 +130,22 @@ namespace StubServer
 
         private static bool Serve(StubRequest request)
         {
-            if (request.Method != "GET" || !request.Path.StartsWith("/res/", StringComparison.Ordinal))
+            return ServeFiles(request, "/res/", _root);
+        }
+
+        /// <summary>
+        /// Answers a GET under prefix with the file of that path under root; passes on (404) when
+        /// the file is absent or lies outside root.
+        /// </summary>
+        public static bool ServeFiles(StubRequest request, string prefix, string root)
+        {
+            if (request.Method != "GET" || !request.Path.StartsWith(prefix, StringComparison.Ordinal))
             {
                 return false;
             }
 
-            string path = Path.GetFullPath(Local(_root, Uri.UnescapeDataString(request.Path.Substring(5))));
-            if (!path.StartsWith(_root + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(path))
+            string path = Path.GetFullPath(Local(root, Uri.UnescapeDataString(request.Path.Substring(prefix.Length))));
+            if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(path))
             {
                 return false;
             }
@@ -145,6 +154,7 @@ namespace StubServer
             string type = extension == ".txt" ? "text/plain; charset=utf-8"
                 : extension == ".json" ? "application/json; charset=utf-8"
                 : extension == ".html" ? "text/html; charset=utf-8"
+                : extension == ".appinstaller" ? "application/xml; charset=utf-8"
                 : "application/octet-stream";
             Program.Reply(request.Context, 200, type, File.ReadAllBytes(path));
             return true;

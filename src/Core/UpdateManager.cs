@@ -84,7 +84,7 @@ namespace GameLauncher.Core
                 {
                     Logger.Info("命中本地等价文件，跳过下载: " + matchedPath);
                 }
-                RaiseProgress(index, total, file.Path, 100, 100, 0L, 0L, 0D);
+                RaiseProgress(index, total, file.Path, 100, (int)((index * 100D) / total), 0L, 0L, 0D);
                 return true;
             }
 

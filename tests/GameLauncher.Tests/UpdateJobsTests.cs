@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using GameLauncher.Core;
@@ -208,6 +209,29 @@ namespace GameLauncher.Tests
             var server = new ServerInfo { Id = 1, ResourceUrl = StubServerFixture.BaseUrl + "/res/s1/" };
             Directory.CreateDirectory(_base);
             return new UpdateManager().UpdateAll(config, server, _base, out error);
+        }
+
+        [Fact]
+        public void UpToDateFileCountsOnlyItsShareOfTheOverallProgress()
+        {
+            string data = Path.Combine(StubServerFixture.FindRepoRoot(), "stubs", "data", "res", "s1", "game");
+            Directory.CreateDirectory(Path.Combine(_base, "game"));
+            File.Copy(Path.Combine(data, "gamedata.txt"), Path.Combine(_base, "game", "gamedata.txt"));
+            var config = new LauncherConfig();
+            foreach (string path in new[] { "game/gamedata.txt", "game/maps/map01.pak" })
+            {
+                string md5 = HashHelper.CalculateFileMd5(Path.Combine(data, "..", path));
+                config.UpdateFiles.Add(new UpdateFileItem { Path = path, Url = path, Md5 = md5, Type = "0" });
+            }
+            var updater = new UpdateManager();
+            var progress = new List<int>();
+            updater.ProgressChanged += (sender, e) => progress.Add(e.OverallProgress);
+
+            string error;
+            Assert.True(updater.UpdateAll(config, new ServerInfo { Id = 1, ResourceUrl = StubServerFixture.BaseUrl + "/res/s1/" }, _base, out error), error);
+            // File 1 of 2 is current: half the overall bar, then the download of file 2 fills the rest.
+            Assert.Equal(50, progress.First());
+            Assert.Equal(100, progress.Last());
         }
 
         [Fact]

@@ -214,13 +214,13 @@ namespace GameLauncher.Tests
         [Fact]
         public void UpToDateFileCountsOnlyItsShareOfTheOverallProgress()
         {
-            string data = Path.Combine(StubServerFixture.FindRepoRoot(), "stubs", "data", "res", "s1", "game");
+            string data = Path.Combine(StubServerFixture.FindRepoRoot(), "stubs", "data", "res", "s1");
             Directory.CreateDirectory(Path.Combine(_base, "game"));
-            File.Copy(Path.Combine(data, "gamedata.txt"), Path.Combine(_base, "game", "gamedata.txt"));
+            File.Copy(Path.Combine(data, "game", "gamedata.txt"), Path.Combine(_base, "game", "gamedata.txt"));
             var config = new LauncherConfig();
             foreach (string path in new[] { "game/gamedata.txt", "game/maps/map01.pak" })
             {
-                string md5 = HashHelper.CalculateFileMd5(Path.Combine(data, "..", path));
+                string md5 = HashHelper.CalculateFileMd5(Path.Combine(data, path));
                 config.UpdateFiles.Add(new UpdateFileItem { Path = path, Url = path, Md5 = md5, Type = "0" });
             }
             var updater = new UpdateManager();

@@ -759,9 +759,9 @@ namespace GameLauncher
             error = string.Empty;
             // initiallyOwned is false, and ownership comes from WaitOne. _mutex stays set on
             // success so Main can release it on exit.
-            _mutex = new Mutex(false, SingleInstanceMutexName);
             try
             {
+                _mutex = new Mutex(false, SingleInstanceMutexName);
                 if (!_mutex.WaitOne(TimeSpan.FromSeconds(8), false))
                 {
                     error = "等待互斥锁超时。";

@@ -11,8 +11,9 @@ namespace GameLauncher.Core
     /// </summary>
     public sealed class AuthManager
     {
+        // A value that is a flat JSON object is taken whole, so its commas do not cut it.
         private static readonly Regex KeyValuePattern = new Regex(
-            "(?<key>[A-Za-z0-9_]+)\\s*=\\s*(?<value>\"[^\"]*\"|[^,\\s]+)",
+            "(?<key>[A-Za-z0-9_]+)\\s*=\\s*(?<value>\\{[^{}]*\\}|\"[^\"]*\"|[^,\\s]+)",
             RegexOptions.Compiled);
 
         /// <summary>
@@ -94,6 +95,11 @@ namespace GameLauncher.Core
             // set.
             if (!string.IsNullOrEmpty(token) && token.StartsWith("{", StringComparison.Ordinal))
             {
+                // A JSON token is no key itself; its openkey field fills OpenKey instead.
+                if (auth.OpenKey == token)
+                {
+                    auth.OpenKey = string.Empty;
+                }
                 TryMergeTokenJson(auth, token);
             }
 

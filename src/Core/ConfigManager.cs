@@ -1202,7 +1202,7 @@ namespace GameLauncher.Core
                 // "D:\Game\p1\" also counts as ending in the profile folder.
                 if (string.Equals(Path.GetFileName(fullRoot.TrimEnd('\\', '/')), profileKey, StringComparison.OrdinalIgnoreCase))
                 {
-                    string parent = Path.GetDirectoryName(fullRoot);
+                    string parent = Path.GetDirectoryName(fullRoot.TrimEnd('\\', '/'));
                     if (!string.IsNullOrWhiteSpace(parent))
                     {
                         return parent;

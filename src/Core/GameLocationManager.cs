@@ -114,7 +114,15 @@ namespace GameLauncher.Core
             }
             else if (!Directory.Exists(desiredRoot))
             {
-                Directory.CreateDirectory(desiredRoot);
+                try
+                {
+                    Directory.CreateDirectory(desiredRoot);
+                }
+                catch (Exception ex)
+                {
+                    error = "创建目录失败: " + ex.Message;
+                    return false;
+                }
             }
 
             if (!_configManager.TrySaveGameRootSetting(settings, normalizedTargetRoot, out error))

@@ -10,7 +10,7 @@ namespace GameLauncher.Core
         public const string Mini = "Mini";
         public const string DebugWinForms = "DebugWinForms";
 
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct RTL_OSVERSIONINFOEX
         {
             public uint dwOSVersionInfoSize;

@@ -448,8 +448,14 @@ namespace GameLauncher.Core
                 return config.Profiles[config.ActiveProfile];
             }
 
+            // A saved key that names no loaded profile gives way to the first one, so later saves
+            // are written under the key of the profile in use.
             foreach (var kvp in config.Profiles)
+            {
+                if (!string.IsNullOrEmpty(config.ActiveProfile))
+                    config.ActiveProfile = kvp.Key;
                 return kvp.Value;
+            }
 
             return null;
         }

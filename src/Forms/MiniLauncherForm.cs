@@ -823,6 +823,7 @@ namespace GameLauncher.Forms
                     catch
                     {
                     }
+                    process.Dispose();
 
                     SafeInvoke(delegate
                     {

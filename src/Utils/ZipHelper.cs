@@ -50,10 +50,11 @@ namespace GameLauncher.Utils
                         return false;
                     }
 
-                    // Both streams are read to the end before WaitForExit. Waiting first can block
-                    // if a redirected pipe buffer fills.
+                    // Both streams are read to the end before WaitForExit, standard error on its own
+                    // task, since a redirected pipe that is not read can fill and block 7za.
+                    System.Threading.Tasks.Task<string> stdErrTask = process.StandardError.ReadToEndAsync();
                     string stdOut = process.StandardOutput.ReadToEnd();
-                    string stdErr = process.StandardError.ReadToEnd();
+                    string stdErr = stdErrTask.Result;
                     process.WaitForExit();
                     if (process.ExitCode != 0)
                     {

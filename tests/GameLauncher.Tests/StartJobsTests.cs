@@ -35,6 +35,12 @@ namespace GameLauncher.Tests
             Assert.Equal("KEY 1", auth.OpenKey);
             Assert.Equal(AuthPlatform.QqGameCode, auth.Platform);
             Assert.True(auth.IsValid);
+
+            // A JSON token is read whole, and its fields fill the credentials.
+            auth = new AuthManager().ParseCommandLine(
+                "GameLauncher.exe token={\"openid\":\"OID2\",\"openkey\":\"KEY2\"} pid=3");
+            Assert.Equal("OID2", auth.OpenId);
+            Assert.Equal("KEY2", auth.OpenKey);
         }
 
         [Fact]
@@ -77,6 +83,12 @@ namespace GameLauncher.Tests
                 Assert.True(Directory.Exists(newRoot));
                 Assert.Equal(target, settings.GameRoot.TrimEnd(Path.DirectorySeparatorChar));
                 Assert.Equal(target, GameRootRuntime.NormalizeAndEnsure(newRoot, null, "test"));
+
+                // A folder that cannot be made is refused with a message.
+                File.WriteAllText(Path.Combine(target, "file"), "x");
+                Assert.False(new GameLocationManager(configManager).TryChangeGameRoot(
+                    new LauncherConfig(), settings, Path.Combine(target, "file", "sub"), false, out newRoot, out error));
+                Assert.StartsWith("创建目录失败", error);
             }
             finally
             {

@@ -234,6 +234,25 @@ namespace GameLauncher.Tests
             Assert.Equal(100, progress.Last());
         }
 
+        /// <summary>
+        /// A saved key that names no profile gives way to the profile in use, and a game root saved
+        /// as that profile's folder, with a trailing separator, keeps only the base.
+        /// </summary>
+        [Fact]
+        public void ActiveProfileKeyNamesTheProfileInUse()
+        {
+            Directory.CreateDirectory(AppPaths.ConfigDirectory);
+            File.WriteAllText(_profilesFile, "{\"ActiveProfile\":\"gone\"}");
+            ServerProfileManager.Instance.Initialize();
+            string key = ServerProfileManager.Instance.ActiveProfileKey;
+            Assert.Same(ServerProfileManager.Instance.CurrentProfile, ServerProfileManager.Instance.GetProfile(key));
+
+            var settings = new UserSettings();
+            string error;
+            Assert.True(new ConfigManager().TrySaveGameRootSetting(settings, Path.Combine(_base, key) + Path.DirectorySeparatorChar, out error), error);
+            Assert.Equal(_base, settings.GameRoot);
+        }
+
         [Fact]
         public void NotFoundMovesToTheNextUrl()
         {

@@ -850,9 +850,9 @@ namespace GameLauncher
         /// Reads the hall directory from HKCU. Returns false for a missing key, an empty or
         /// non-string value, or a path that fails to resolve.
         /// </summary>
-        internal static bool TryGetQqHallDirectory(out string helpDirectory)
+        internal static bool TryGetQqHallDirectory(out string hallDirectory)
         {
-            helpDirectory = string.Empty;
+            hallDirectory = string.Empty;
 
             try
             {
@@ -869,7 +869,7 @@ namespace GameLauncher
                         return false;
                     }
 
-                    helpDirectory = Path.GetFullPath(configuredDirectory.Trim());
+                    hallDirectory = Path.GetFullPath(configuredDirectory.Trim());
                     return true;
                 }
             }

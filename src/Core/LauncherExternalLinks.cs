@@ -62,13 +62,13 @@ namespace GameLauncher.Core
 
             // Defaults to "qqgame" unless the auth extras carry a non-blank "pf" value, which is
             // used trimmed.
-            string chaneel = "qqgame";
+            string channel = "qqgame";
             string pfValue;
             if (auth.Extra != null
                 && auth.Extra.TryGetValue("pf", out pfValue)
                 && !string.IsNullOrWhiteSpace(pfValue))
             {
-                chaneel = pfValue.Trim();
+                channel = pfValue.Trim();
             }
 
             int envType;
@@ -97,11 +97,11 @@ namespace GameLauncher.Core
                     return string.Empty;
             }
 
-            string describName = "金币" + amount.ToString() + "*枪林弹雨";
+            string description = "金币" + amount.ToString() + "*枪林弹雨";
             // Base64 over UTF-8 keeps the non-ASCII description out of the "|"-delimited param, so
             // it cannot collide with the separator.
-            string describNameB64 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(describName));
-            string imsgImage = "https://resources.launcher-cdn.example/qldywebrou1/qqbuypicture/" + uiFileName;
+            string descriptionB64 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(description));
+            string imageUrl = "https://resources.launcher-cdn.example/qldywebrou1/qqbuypicture/" + uiFileName;
             string serverId = server.Id.ToString();
             // The position of each field matters because the receiving page splits on "|". The
             // server id appears twice, and a null OpenId or OpenKey becomes an empty field rather
@@ -112,9 +112,9 @@ namespace GameLauncher.Core
                 "buyGoods",
                 auth.OpenId ?? string.Empty,
                 auth.OpenKey ?? string.Empty,
-                chaneel,
-                describNameB64,
-                imsgImage,
+                channel,
+                descriptionB64,
+                imageUrl,
                 "401",
                 envType.ToString(),
                 "buy",

@@ -11,7 +11,7 @@ namespace GameLauncher.Core
         public const string DebugWinForms = "DebugWinForms";
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct RTL_OSVERSIONINFOEX
+        private struct RTL_OSVERSIONINFOW
         {
             public uint dwOSVersionInfoSize;
             public uint dwMajorVersion;
@@ -23,7 +23,7 @@ namespace GameLauncher.Core
         }
 
         [DllImport("ntdll.dll")]
-        private static extern int RtlGetVersion(ref RTL_OSVERSIONINFOEX versionInfo);
+        private static extern int RtlGetVersion(ref RTL_OSVERSIONINFOW versionInfo);
 
         /// <summary>
         /// Any value other than "Mini" (case-insensitive), including null or garbage, becomes
@@ -49,9 +49,9 @@ namespace GameLauncher.Core
         {
             try
             {
-                RTL_OSVERSIONINFOEX versionInfo = new RTL_OSVERSIONINFOEX();
+                RTL_OSVERSIONINFOW versionInfo = new RTL_OSVERSIONINFOW();
                 // The size field must be set before the call, or RtlGetVersion rejects the struct.
-                versionInfo.dwOSVersionInfoSize = (uint)Marshal.SizeOf(typeof(RTL_OSVERSIONINFOEX));
+                versionInfo.dwOSVersionInfoSize = (uint)Marshal.SizeOf(typeof(RTL_OSVERSIONINFOW));
                 // A return of 0 is STATUS_SUCCESS, and any other status falls through to the
                 // fallback.
                 if (RtlGetVersion(ref versionInfo) == 0)

@@ -37,7 +37,7 @@ namespace GameLauncher.Core
             var remote = LoadRemoteInfo(urls);
             if (remote == null || string.IsNullOrWhiteSpace(remote.Version) || string.IsNullOrWhiteSpace(remote.Url))
             {
-                MessageText("未检测到客户端更新信息");
+                RaiseMessage("未检测到客户端更新信息");
                 return true;
             }
 
@@ -48,11 +48,11 @@ namespace GameLauncher.Core
 
             if (!belowMinVersion && !hasNewVersion)
             {
-                MessageText("客户端已是最新版本: " + local);
+                RaiseMessage("客户端已是最新版本: " + local);
                 return true;
             }
 
-            MessageText("发现新版本 " + remote.Version + "，开始下载...");
+            RaiseMessage("发现新版本 " + remote.Version + "，开始下载...");
 
             var tempZip = Path.Combine(gameRoot, "client_update.zip.tmp");
             try
@@ -63,7 +63,7 @@ namespace GameLauncher.Core
                 {
                     if (!string.IsNullOrEmpty(remote.BackupUrl))
                     {
-                        MessageText("主地址下载失败，尝试备用地址...");
+                        RaiseMessage("主地址下载失败，尝试备用地址...");
                         if (!DownloadWithProgress(remote.BackupUrl, tempZip, out downloadError))
                         {
                             error = "客户端下载失败: " + downloadError;
@@ -88,7 +88,7 @@ namespace GameLauncher.Core
                     }
                 }
 
-                MessageText("正在解压客户端...");
+                RaiseMessage("正在解压客户端...");
                 string extractError;
                 if (!ZipHelper.ExtractZip(tempZip, gameRoot, out extractError))
                 {
@@ -99,7 +99,7 @@ namespace GameLauncher.Core
 
                 SafeDelete(tempZip);
                 _versionManager.WriteLocalVersion(gameRoot, remote.Version);
-                MessageText("客户端更新完成: " + remote.Version);
+                RaiseMessage("客户端更新完成: " + remote.Version);
                 return true;
             }
             catch (Exception ex)
@@ -239,7 +239,7 @@ namespace GameLauncher.Core
             }
         }
 
-        private void MessageText(string message)
+        private void RaiseMessage(string message)
         {
             if (Message != null)
             {

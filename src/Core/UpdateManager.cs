@@ -33,7 +33,7 @@ namespace GameLauncher.Core
 
             if (config.UpdateFiles == null || config.UpdateFiles.Count == 0)
             {
-                MessageText("没有可更新文件");
+                RaiseMessage("没有可更新文件");
                 return true;
             }
 
@@ -49,7 +49,7 @@ namespace GameLauncher.Core
                 }
             }
 
-            MessageText("所有文件更新完成");
+            RaiseMessage("所有文件更新完成");
             return true;
         }
 
@@ -79,7 +79,7 @@ namespace GameLauncher.Core
             string matchedPath;
             if (TryResolveExistingUpToDatePath(targetPath, file.Md5, allowZipWithoutExtensionFallback, out matchedPath))
             {
-                MessageText("文件已是最新: " + file.Path);
+                RaiseMessage("文件已是最新: " + file.Path);
                 if (!string.Equals(matchedPath, targetPath, StringComparison.OrdinalIgnoreCase))
                 {
                     Logger.Info("命中本地等价文件，跳过下载: " + matchedPath);
@@ -111,7 +111,7 @@ namespace GameLauncher.Core
                     var downloadCandidate = downloadCandidates[candidateIndex];
                     try
                     {
-                        MessageText(string.Format("下载中: {0} ({1}/{2}, 重试 {3}/{4}, 地址 {5}/{6})", file.Path, index, total, attempt, MaxRetryCount, candidateIndex + 1, downloadCandidates.Length));
+                        RaiseMessage(string.Format("下载中: {0} ({1}/{2}, 重试 {3}/{4}, 地址 {5}/{6})", file.Path, index, total, attempt, MaxRetryCount, candidateIndex + 1, downloadCandidates.Length));
 
                         HttpHelper.DownloadFile(downloadCandidate, tempFile, progress =>
                         {
@@ -163,14 +163,14 @@ namespace GameLauncher.Core
                         }
 
                         RaiseProgress(index, total, file.Path, 100, (int)((index * 100D) / total), 0L, 0L, 0D);
-                        MessageText("更新成功: " + file.Path);
+                        RaiseMessage("更新成功: " + file.Path);
                         return true;
                     }
                     catch (Exception ex)
                     {
                         last = ex;
                         SafeDelete(tempFile);
-                        MessageText("更新失败: " + file.Path + " - " + ex.Message);
+                        RaiseMessage("更新失败: " + file.Path + " - " + ex.Message);
                         Logger.Error("更新异常: file=" + file.Path + ", url=" + downloadCandidate + ", source=" + downloadUrl, ex);
                         if (candidateIndex < downloadCandidates.Length - 1 && ShouldTryNextCandidate(ex))
                         {
@@ -431,7 +431,7 @@ namespace GameLauncher.Core
             }
         }
 
-        private void MessageText(string message)
+        private void RaiseMessage(string message)
         {
             var handler = Message;
             if (handler != null)

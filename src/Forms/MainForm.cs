@@ -1653,7 +1653,7 @@ namespace GameLauncher.Forms
                         string currentFile = bootstrapPackagePath;
                         // 7za runs at most twice, once on the package and once on the renamed
                         // copy.
-                        for (int retryCount = 1; retryCount <= 2; retryCount++)
+                        for (int attempt = 1; attempt <= 2; attempt++)
                         {
                             var psi = new ProcessStartInfo();
                             psi.FileName = sevenZipPath;
@@ -1682,7 +1682,7 @@ namespace GameLauncher.Forms
                                 // its stderr contains "Is not archive", and the file still ends in
                                 // ".zip". The package is then renamed without ".zip" and 7za runs
                                 // again. A second failure of any kind returns the error.
-                                if (retryCount == 1 && isNotArchive && currentFile.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
+                                if (attempt == 1 && isNotArchive && currentFile.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
                                 {
                                     string tryName7z = currentFile.Substring(0, currentFile.Length - 4);
                                     Logger.Info("文件非 zip 归档，重命名为 " + tryName7z + " 重试 7za 解压");

@@ -45,13 +45,13 @@ namespace GameLauncher.Utils
 
             string rel = relativePath.Replace('/', '\\').TrimStart('\\');
             string mappedRoot = AppPaths.MapRedirectedLocalAppDataPath(rootPath);
-            string r = Path.GetFullPath(mappedRoot);
-            string candidate = Path.GetFullPath(Path.Combine(r, rel));
+            string fullRoot = Path.GetFullPath(mappedRoot);
+            string candidate = Path.GetFullPath(Path.Combine(fullRoot, rel));
             // The trailing separator stops a sibling such as "C:\game2" from passing as inside
             // "C:\game".
-            string root = r.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string root = fullRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!candidate.StartsWith(root, StringComparison.OrdinalIgnoreCase)
-                && !string.Equals(candidate, r, StringComparison.OrdinalIgnoreCase))
+                && !string.Equals(candidate, fullRoot, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }

@@ -392,7 +392,7 @@ namespace GameLauncher.Core
             auth.OpenId = settings.MelleVexOpenId;
             auth.OpenKey = settings.MelleVexOpenKey;
             auth.UserInfoRaw = settings.MelleVexUserInfoRaw;
-            auth.Platform = "50";
+            auth.Platform = AuthPlatform.MelleVexCode;
             auth.Extra["pid"] = "50";
             return true;
         }

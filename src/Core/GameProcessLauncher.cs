@@ -202,8 +202,8 @@ namespace GameLauncher.Core
             string rawPlatform = auth == null ? string.Empty : (auth.Platform ?? string.Empty);
             if (string.IsNullOrWhiteSpace(rawPlatform))
             {
-                // When no platform is given, "50" is used before normalising.
-                rawPlatform = "50";
+                // When no platform is given, the MelleVex code is used before normalising.
+                rawPlatform = AuthPlatform.MelleVexCode;
             }
 
             return AuthPlatform.NormalizePlatformCode(rawPlatform);

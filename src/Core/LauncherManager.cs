@@ -380,7 +380,7 @@ namespace GameLauncher.Core
             {
                 // Code -13 is treated as a rejected session. Runtime auth, the cached token and
                 // all per-account server state are cleared, so later calls report no valid login.
-                if (queryResult.Code == -13)
+                if (queryResult.Code == MelleVexAccountService.HardwareMismatchCode)
                 {
                     ClearMelleVexRuntimeAuth();
                 }
@@ -408,7 +408,7 @@ namespace GameLauncher.Core
                 {
                     OpenId = _melleVexAccountState.SelectedAuth.OpenId,
                     OpenKey = _melleVexAccountState.SelectedAuth.AccessToken,
-                    Platform = "50",
+                    Platform = AuthPlatform.MelleVexCode,
                     UserInfoRaw = _melleVexAccountState.SelectedAuth.PlatformData
                 };
                 nextAuth.Extra["pid"] = "50";
@@ -477,7 +477,7 @@ namespace GameLauncher.Core
             {
                 OpenId = loginResult.OpenId,
                 OpenKey = loginResult.AccessToken,
-                Platform = "50",
+                Platform = AuthPlatform.MelleVexCode,
                 UserInfoRaw = verifyResult.PlatformData
             };
             nextAuth.Extra["pid"] = "50";

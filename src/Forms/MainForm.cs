@@ -558,7 +558,7 @@ namespace GameLauncher.Forms
                     {
                         OpenId = loginResult.OpenId,
                         OpenKey = loginResult.AccessToken,
-                        Platform = "50",
+                        Platform = AuthPlatform.MelleVexCode,
                         UserInfoRaw = verifyResult.PlatformData
                     };
                     auth.Extra["pid"] = "50";
@@ -636,7 +636,7 @@ namespace GameLauncher.Forms
                     BindMelleVexAccountStateToUi();
                     // A -13 message is shown as is, because the refresh has already cleared the
                     // login.
-                    SetPhoneAuthHint(result.IsOk ? "账号列表已刷新" : result.Code == -13 ? result.Msg : "账号列表刷新失败: " + result.Msg, !result.IsOk);
+                    SetPhoneAuthHint(result.IsOk ? "账号列表已刷新" : result.Code == MelleVexAccountService.HardwareMismatchCode ? result.Msg : "账号列表刷新失败: " + result.Msg, !result.IsOk);
                     RefreshButtonState();
                 });
             });
@@ -696,7 +696,7 @@ namespace GameLauncher.Forms
                     else
                     {
                         string msg = switchResult.Msg ?? "切换失败";
-                        SetPhoneAuthHint(switchResult.Code == -13 ? msg : "切换失败: " + msg, true);
+                        SetPhoneAuthHint(switchResult.Code == MelleVexAccountService.HardwareMismatchCode ? msg : "切换失败: " + msg, true);
                     }
                     RefreshButtonState();
                 });
@@ -927,7 +927,7 @@ namespace GameLauncher.Forms
             {
                 // Code -13 is the one failure that drops both the cached and the in-memory login.
                 // Callers show its Msg without a prefix.
-                if (result.Code == -13)
+                if (result.Code == MelleVexAccountService.HardwareMismatchCode)
                 {
                     ClearMelleVexRuntimeAuth();
                 }
@@ -955,7 +955,7 @@ namespace GameLauncher.Forms
                 {
                     OpenId = _xhAccountState.SelectedAuth.OpenId,
                     OpenKey = _xhAccountState.SelectedAuth.AccessToken,
-                    Platform = "50",
+                    Platform = AuthPlatform.MelleVexCode,
                     UserInfoRaw = _xhAccountState.SelectedAuth.PlatformData
                 };
                 _auth.Extra["pid"] = "50";
@@ -1493,7 +1493,7 @@ namespace GameLauncher.Forms
 
             if (!accountResult.IsOk)
             {
-                if (accountResult.Code == -13)
+                if (accountResult.Code == MelleVexAccountService.HardwareMismatchCode)
                 {
                     return accountResult.Msg;
                 }

@@ -907,7 +907,7 @@ namespace GameLauncher.Forms
 
         private void ShowCustomerPhone()
         {
-            MessageBox.Show(this, "客服电话: 0000-00000000", "客服电话", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(this, "客服电话: " + LauncherExternalLinks.CustomerPhone, "客服电话", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         /// <summary>

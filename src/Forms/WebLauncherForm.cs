@@ -2522,7 +2522,7 @@ namespace GameLauncher.Forms
                     {
                         code = 0,
                         card = "qq",
-                        platform = "3",
+                        platform = AuthPlatform.QqGameCode,
                         authValid = _launcherManager.HasValidAuth
                     }));
                 }
@@ -2549,7 +2549,7 @@ namespace GameLauncher.Forms
                     {
                         code = 0,
                         card = "phone",
-                        platform = "50",
+                        platform = AuthPlatform.MelleVexCode,
                         authValid = _launcherManager.HasValidAuth,
                         phone = _launcherManager.MelleVexPhone
                     }));
@@ -2921,7 +2921,7 @@ namespace GameLauncher.Forms
                 return result;
             }
 
-            float dpi = 96f;
+            float dpi = DefaultDpi;
             try
             {
                 if (IsHandleCreated)
@@ -3035,7 +3035,7 @@ namespace GameLauncher.Forms
                 {
                     OpenId = loginResult.OpenId,
                     OpenKey = loginResult.AccessToken,
-                    Platform = "50",
+                    Platform = AuthPlatform.MelleVexCode,
                     UserInfoRaw = verifyResult.PlatformData
                 };
                 auth.Extra["pid"] = "50";
@@ -3049,10 +3049,10 @@ namespace GameLauncher.Forms
                 SendMessageToWeb("phoneLoginResult", _json.Serialize(new
                 {
                     code = listResult.IsOk ? 0 : listResult.Code,
-                    msg = listResult.IsOk ? "登录成功" : (listResult.Code == -13 ? listResult.Msg : "登录成功，账号列表刷新失败: " + listResult.Msg),
+                    msg = listResult.IsOk ? "登录成功" : (listResult.Code == MelleVexAccountService.HardwareMismatchCode ? listResult.Msg : "登录成功，账号列表刷新失败: " + listResult.Msg),
                     openId = _launcherManager.Auth != null ? _launcherManager.Auth.OpenId : loginResult.OpenId,
                     authValid = _launcherManager.HasValidAuth,
-                    platform = "50",
+                    platform = AuthPlatform.MelleVexCode,
                     authExpireAtUtc = _launcherManager.MelleVexAuthExpireAtUtc,
                     phone = phone.Trim(),
                     accountListOk = listResult.IsOk
@@ -3231,12 +3231,12 @@ namespace GameLauncher.Forms
             {
                 OpenId = result.OpenId,
                 OpenKey = result.OpenKey,
-                Platform = "3",
+                Platform = AuthPlatform.QqGameCode,
                 UserInfoRaw = string.Empty
             };
             auth.Extra["pid"] = "3";
             auth.Extra["pf"] = string.IsNullOrWhiteSpace(result.Pf) ? "qqgame" : result.Pf.Trim();
-            auth.Extra["platform"] = "3";
+            auth.Extra["platform"] = AuthPlatform.QqGameCode;
 
             if (!string.IsNullOrWhiteSpace(result.PfKey))
             {

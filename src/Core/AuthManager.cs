@@ -58,8 +58,7 @@ namespace GameLauncher.Core
             // given.
             auth.OpenId = FirstNonEmpty(pairs, "openid", "id", "userid", "uid");
             auth.OpenKey = FirstNonEmpty(pairs, "openkey", "key", "token", "open_key");
-            string platform = FirstNonEmpty(pairs, "platform", "pf");
-            auth.Platform = platform;
+            auth.Platform = FirstNonEmpty(pairs, "platform", "pf");
             auth.UserInfoRaw = FirstNonEmpty(pairs, "userinfo", "userInfo");
 
             string pid = FirstNonEmpty(pairs, "pid", "PID");

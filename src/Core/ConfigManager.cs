@@ -641,8 +641,7 @@ namespace GameLauncher.Core
             }
 
             // HTTP 配置可能是 JSON，也可能是 legacy '#...$' 协议。
-            config = TryParseLegacy(text, source, out error);
-            return config;
+            return TryParseLegacy(text, source, out error);
         }
 
         private static bool LooksLikeJsonObject(string text)

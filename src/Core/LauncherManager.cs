@@ -1516,8 +1516,7 @@ namespace GameLauncher.Core
                 }
             }
 
-            Process[] all = Process.GetProcesses();
-            foreach (Process process in all)
+            foreach (Process process in Process.GetProcesses())
             {
                 // Reading ProcessName can throw for processes that exited or are not accessible.
                 // Such entries are skipped.

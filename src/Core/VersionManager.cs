@@ -107,8 +107,7 @@ namespace GameLauncher.Core
                 return false;
             }
 
-            var cmp = CompareVersions(localVersion, remoteVersion);
-            return cmp < 0;
+            return CompareVersions(localVersion, remoteVersion) < 0;
         }
 
         public bool IsTooOld(string localVersion, string minVersion)

@@ -181,7 +181,7 @@ namespace GameLauncher.Core
             Logger.Info("开始下载 WebView2 Runtime 安装包: " + RuntimeDownloadUrl);
             // MinValue makes the first progress callback log at once.
             var lastLogUtc = DateTime.MinValue;
-            HttpHelper.DownloadFile(RuntimeDownloadUrl, installerPath, new Action<DownloadProgressInfo>(info =>
+            HttpHelper.DownloadFile(RuntimeDownloadUrl, installerPath, info =>
             {
                 // Throttles progress logging to at most one line per second, whatever the callback
                 // rate.
@@ -202,7 +202,7 @@ namespace GameLauncher.Core
                 }
 
                 Logger.Info("WebView2 安装包下载中: " + info.DownloadedBytes.ToString() + " bytes");
-            }));
+            });
 
             // A download that returns without producing the file is turned into an exception, so
             // the caller's catch reports it.

@@ -1263,7 +1263,7 @@ namespace GameLauncher.Forms
                 option.HasRole = primaryRole.HasRole;
                 option.PlayerId = primaryRole.PlayerId;
                 option.RoleName = primaryRole.HasRole ? primaryRole.RoleName : string.Empty;
-                option.RoleLevel = (uint)(primaryRole.HasRole ? primaryRole.RoleLevel : 0);
+                option.RoleLevel = primaryRole.HasRole ? primaryRole.RoleLevel : 0;
                 option.VipLevel = primaryRole.HasRole ? primaryRole.VipLevel : 0;
                 option.PlayerLastLoginTime = primaryRole.LastLoginTime;
                 option.LastLoginLocation = primaryRole.LastLoginLocation;
@@ -1401,7 +1401,7 @@ namespace GameLauncher.Forms
             option.HasRole = role.HasRole;
             option.PlayerId = role.PlayerId;
             option.RoleName = role.HasRole ? role.RoleName : string.Empty;
-            option.RoleLevel = (uint)(role.HasRole ? role.RoleLevel : 0);
+            option.RoleLevel = role.HasRole ? role.RoleLevel : 0;
             option.VipLevel = role.HasRole ? role.VipLevel : 0;
             option.PlayerLastLoginTime = role.HasRole ? role.LastLoginTime : string.Empty;
             option.LastLoginLocation = role.HasRole ? role.LastLoginLocation : string.Empty;

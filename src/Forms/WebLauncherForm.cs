@@ -3857,8 +3857,7 @@ namespace GameLauncher.Forms
                         return false;
                     }
 
-                    object value = key.GetValue(directory);
-                    return value != null;
+                    return key.GetValue(directory) != null;
                 }
             }
             catch

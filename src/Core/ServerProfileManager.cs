@@ -453,7 +453,9 @@ namespace GameLauncher.Core
             foreach (var kvp in config.Profiles)
             {
                 if (!string.IsNullOrEmpty(config.ActiveProfile))
+                {
                     config.ActiveProfile = kvp.Key;
+                }
                 return kvp.Value;
             }
 
